@@ -268,7 +268,7 @@ namespace CYREZA.Core.App
                 return;
             }
 
-            if (_account.CurrentPlan == PlanTier.Free)
+            if (_account.CurrentPlan == UserPlan.Free)
             {
                 OnShowUpgrade?.Invoke();
                 _retryAction = null;
@@ -454,7 +454,7 @@ namespace CYREZA.Core.App
 
                 // Refinement needs a non-free plan and a current token; without a token it is
                 // skipped silently and the raw text is kept.
-                if (_settings.Get("refineWithLLM", true) && _account.CurrentPlan != PlanTier.Free)
+                if (_settings.Get("refineWithLLM", true) && _account.CurrentPlan != UserPlan.Free)
                 {
                     var token = _account.CurrentToken;
                     if (token is not null)
