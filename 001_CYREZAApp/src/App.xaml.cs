@@ -87,7 +87,7 @@ public partial class App : Application
             return;
         }
         if (_account.State.IsSignedInOrOffline
-            && _account.CurrentPlan != UserPlan.Spectator)
+            && _account.CurrentPlan != UserPlan.Free)
         {
             OpenTranscripts();
         }
@@ -106,11 +106,11 @@ public partial class App : Application
         _settings = _services.GetRequiredService<ISettingsStore>();
 
         _tray = new TrayIconController(
-            openSettings: OpenSettings,
-            openTranscripts: OpenTranscripts,
-            openOnboarding: ShowOnboardingWindow,
-            quit: Quit,
-            onUpdateAvailable: OnUpdateTrayItemClicked);
+            onOpenSettings: OpenSettings,
+            onOpenTranscripts: OpenTranscripts,
+            onOpenOnboarding: ShowOnboardingWindow,
+            onQuit: Quit,
+            onUpdateAvailableClicked: OnUpdateTrayItemClicked);
         _tray.Install();
         _tray.SetVisible(!_settings.Get("hideTrayIcon", false));
 
@@ -273,10 +273,10 @@ public partial class App : Application
         switch (_account!.State.Kind)
         {
             case AuthStateKind.SignedIn:
-            case AuthStateKind.OfflineCachedToken:
+            case AuthStateKind.Offline:
                 DismissSignInWindow();
                 // Spectators never reach transcript mode or hotkeys.
-                if (_account.CurrentPlan == UserPlan.Spectator)
+                if (_account.CurrentPlan == UserPlan.Free)
                 {
                     _coordinator!.DetachHotkeys();
                     ShowUpgradeWindow();
@@ -316,12 +316,12 @@ public partial class App : Application
         {
             _onboardingWindow = new OnboardingWindow(
                 account: _account!,
-                coordinator: _coordinator!,
+                appCoordinator: _coordinator!,
                 hotkeys: _services!.GetRequiredService<IHotkeyManager>(),
                 settings: _settings!,
                 launchAtLogin: _services!.GetRequiredService<ILaunchAtLoginService>(),
                 models: _services!.GetRequiredService<WhisperModelManager>(),
-                onFinished: OnOnboardingFinished);
+                onFinish: OnOnboardingFinished);
             // Clearing the field on close makes the next Show build a fresh window instead of
             // activating a closed one.
             _onboardingWindow.Closed += (_, _) => _onboardingWindow = null;
@@ -423,7 +423,7 @@ public partial class App : Application
         // The tray item stays visible through the download, verify and downloaded states, not only
         // while an update is merely available.
         var available = _updates!.State is UpdateState.Available or UpdateState.Downloading
-            or UpdateState.Verifying or UpdateState.Downloaded;
+            or UpdateState.Verifying or UpdateState.ReadyToInstall;
         _tray?.SetUpdateAvailable(available, _updates.Available?.Version);
         if (_updates.State == UpdateState.Available) ShowUpdateDialogIfPossible();
     }
@@ -505,7 +505,7 @@ public partial class App : Application
                 {
                     UpdateState.Downloading => $"{FormatBytes(_updates.DownloadedBytes)} of {FormatBytes(manifest.Download.Bytes)}",
                     UpdateState.Verifying => "Verifying download…",
-                    UpdateState.Downloaded => "Ready to install…",
+                    UpdateState.ReadyToInstall => "Ready to install…",
                     UpdateState.Failed => _updates.LastError ?? "Download failed.",
                     _ => statusText.Text,
                 };
@@ -527,7 +527,7 @@ public partial class App : Application
             _updates.Changed -= OnChanged;
         }
 
-        if (_updates.State == UpdateState.Downloaded)
+        if (_updates.State == UpdateState.ReadyToInstall)
         {
             progressBar.IsIndeterminate = true;
             sheet.Title = "Installing update…";

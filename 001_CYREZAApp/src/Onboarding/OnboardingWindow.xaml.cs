@@ -504,7 +504,7 @@ public sealed partial class OnboardingWindow : Window
                 SignInPrimaryButton.IsEnabled = false;
                 break;
             case AuthStateKind.SignedIn:
-            case AuthStateKind.Syncing:
+            case AuthStateKind.Offline:
                 var profile = _account.CurrentProfile;
                 SignInHeadline.Text = profile is null ? "Signed in" : $"Signed in as {profile.Email}";
                 SignInSub.Text = "You're all set — moving on…";
@@ -525,7 +525,7 @@ public sealed partial class OnboardingWindow : Window
         switch (_account.State.Kind)
         {
             case AuthStateKind.SignedIn:
-            case AuthStateKind.Syncing:
+            case AuthStateKind.Offline:
                 _coordinator.Advance();
                 Render();
                 break;
@@ -765,7 +765,7 @@ public sealed partial class OnboardingWindow : Window
                 TryItActionButton.IsEnabled = false;
                 TryItStatusText.Text = "Uploading…";
                 break;
-            case AppPhaseKind.Processing:
+            case AppPhaseKind.Transcribing:
                 TryItActionButton.Content = "Try a dictation";
                 TryItActionButton.IsEnabled = false;
                 TryItStatusText.Text = "Transcribing…";

@@ -170,7 +170,7 @@ public sealed partial class RecordingHudWindow : Window
 
         var recording = phase.Kind == AppPhaseKind.Recording;
         var processing = phase.Kind is AppPhaseKind.Uploading or AppPhaseKind.Transcribing or AppPhaseKind.Refining;
-        var success = phase.Kind == AppPhaseKind.Success;
+        var success = phase.Kind == AppPhaseKind.Done;
         var cancelled = phase.Kind == AppPhaseKind.Cancelled;
         var error = phase.Kind == AppPhaseKind.Error;
 
@@ -199,7 +199,7 @@ public sealed partial class RecordingHudWindow : Window
             AppPhaseKind.Uploading => "Uploading…",
             AppPhaseKind.Transcribing => "Transcribing…",
             AppPhaseKind.Refining => "Refining…",
-            AppPhaseKind.Success => phase.Message ?? "Done",
+            AppPhaseKind.Done => phase.Message ?? "Done",
             AppPhaseKind.Cancelled => "Cancelled",
             AppPhaseKind.Error => phase.Message ?? "Something went wrong",
             _ => "",

@@ -79,7 +79,7 @@ public sealed partial class SettingsPage
     /// This is a field initializer, so it runs on the constructing thread before the constructor
     /// body. The page must be created on the UI thread for the enqueued re-renders to land there.
     /// </summary>
-    private readonly DispatcherQueue _dispatcherQueue = DispatcherQueue.GetForCurrentThread();
+    private readonly Microsoft.UI.Dispatching.DispatcherQueue _dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
     private Microsoft.UI.Xaml.Media.Brush _textPrimary = null!;
     private Microsoft.UI.Xaml.Media.Brush _textSecondary = null!;
     private Microsoft.UI.Xaml.Media.Brush _textTertiary = null!;
@@ -399,11 +399,11 @@ public sealed partial class SettingsPage
                     "Output mode",
                     "What happens to your transcript when dictation ends.",
                     new[] { "Paste at cursor", "Copy to clipboard" },
-                    _settings.Get<OutputMode>("outputMode", OutputMode.Paste) == OutputMode.Paste
+                    _settings.Get<OutputMode>("outputMode", OutputMode.PasteAtCursor) == OutputMode.PasteAtCursor
                         ? "Paste at cursor" : "Copy to clipboard",
                     enabled: true,
                     onChanged: value => _settings.Set(
-                        "outputMode", value == "Paste at cursor" ? OutputMode.Paste : OutputMode.Clipboard)),
+                        "outputMode", value == "Paste at cursor" ? OutputMode.PasteAtCursor : OutputMode.ClipboardOnly)),
                 BuildToggleRow(
                     "Clean up filler words & grammar",
                     "Remove ums, ahs, and tighten sentences (Pro).",
@@ -481,16 +481,16 @@ public sealed partial class SettingsPage
 
     private FrameworkElement BuildTriggerStyleRow(TriggerStyle current)
     {
-        // Any stored style other than Toggle displays as "Two shortcuts". Picking that label
-        // stores PushToTalk.
+        // Any stored style other than OneShortcut displays as "Two shortcuts". Picking that label
+        // stores TwoShortcuts.
         return BuildSegmentedRow(
             "Trigger style",
             "Press once to start, press again to stop — or use separate keys.",
             new[] { "One shortcut", "Two shortcuts" },
-            current == TriggerStyle.Toggle ? "One shortcut" : "Two shortcuts",
+            current == TriggerStyle.OneShortcut ? "One shortcut" : "Two shortcuts",
             enabled: true,
             onChanged: value => _settings.Set(
-                "triggerStyle", value == "One shortcut" ? TriggerStyle.Toggle : TriggerStyle.PushToTalk));
+                "triggerStyle", value == "One shortcut" ? TriggerStyle.OneShortcut : TriggerStyle.TwoShortcuts));
     }
 
     /// <summary>
@@ -652,8 +652,8 @@ public sealed partial class SettingsPage
         });
 
         // Anything other than Offline displays as "Online", and choosing "Online" stores
-        // Streaming.
-        ProcessingMode processingMode = _settings.Get<ProcessingMode>("processingMode", ProcessingMode.Streaming);
+        // Online.
+        ProcessingMode processingMode = _settings.Get<ProcessingMode>("processingMode", ProcessingMode.Online);
 
         var transcriptionSection = BuildSection("Transcription", new[]
         {
@@ -664,7 +664,7 @@ public sealed partial class SettingsPage
                 processingMode == ProcessingMode.Offline ? "Offline" : "Online",
                 enabled: true,
                 onChanged: value => _settings.Set(
-                    "processingMode", value == "Offline" ? ProcessingMode.Offline : ProcessingMode.Streaming)),
+                    "processingMode", value == "Offline" ? ProcessingMode.Offline : ProcessingMode.Online)),
             BuildColumnRow(
                 "Offline models",
                 "Downloads the Whisper base model once for fully on-device, offline transcription — no audio leaves this PC.",

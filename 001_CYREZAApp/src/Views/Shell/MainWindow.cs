@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
         _transcriptsPage = new TranscriptsPage(this, coordinator, hotkeys, waveforms);
         _statsPage = new StatsPage(this, coordinator);
         _settingsPage = new SettingsPage(
-            parentWindow: this,
+            window: this,
             settings: settings,
             account: account,
             coordinator: coordinator,
@@ -179,13 +179,12 @@ public sealed partial class MainWindow : Window
 
         var transparent = new SolidColorBrush(Colors.Transparent);
         ButtonPalette.SetPalette(button,
-            normalBackground:     transparent,
-            pointerOverBackground: _controlFillSecondary!,
-            pressedBackground:    _controlFillSecondary!,
-            normalForeground:     foreground,
-            pointerOverForeground: foreground,
-            borderBrush:          transparent,
-            borderThicknessOverride: null);
+            background:           transparent,
+            backgroundHover:      _controlFillSecondary!,
+            backgroundPressed:    _controlFillSecondary!,
+            foreground:           foreground,
+            foregroundHover:      foreground,
+            border:               transparent);
 
         ToolTipService.SetToolTip(button, detailCard);
         // Both entries lead to the settings page.

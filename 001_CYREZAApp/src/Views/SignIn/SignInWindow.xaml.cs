@@ -54,7 +54,7 @@ public sealed partial class SignInWindow : Window
         var state = _account.State;
         switch (state.Kind)
         {
-            case AuthStateKind.Opening:
+            case AuthStateKind.SigningIn:
                 HeadlineText.Text = "Opening sign-in…";
                 SubText.Text = "Complete sign-in in the browser tab that just opened.";
                 PrimaryButton.Content = "Signing in…";
@@ -62,8 +62,9 @@ public sealed partial class SignInWindow : Window
                 break;
 
             case AuthStateKind.SignedIn:
-            // Refreshing counts as signed in, so a refresh does not bring back the sign-in prompt.
-            case AuthStateKind.Refreshing:
+            // Offline (a cached profile) counts as signed in, so a failed refresh does not bring back
+            // the sign-in prompt.
+            case AuthStateKind.Offline:
                 var name = state.Profile?.Name;
                 // An empty or null name falls back to the email. With no profile, both are null
                 // and the greeting has no name.
@@ -93,13 +94,13 @@ public sealed partial class SignInWindow : Window
         {
             // Sign-in finished but the flow hasn't advanced yet; continue.
             case AuthStateKind.SignedIn:
-            case AuthStateKind.Refreshing:
+            case AuthStateKind.Offline:
                 _onDone();
                 break;
 
             // Render disables the button here, but a click can arrive before the queued Render
             // runs.
-            case AuthStateKind.Opening:
+            case AuthStateKind.SigningIn:
                 // Already in flight; ignore.
                 break;
 
