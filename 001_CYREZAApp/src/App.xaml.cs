@@ -18,6 +18,7 @@ using CYREZA.Core.Settings;
 using CYREZA.Core.Transcription;
 using CYREZA.Core.Update;
 using CYREZA.Platform.Windows;
+using CYREZA.Platform.Windows.Hotkeys;
 
 namespace CYREZA.App;
 
