@@ -479,6 +479,40 @@ public sealed partial class SettingsPage
         return bars;
     }
 
+    private FrameworkElement[] BuildShortcutsPane()
+    {
+        TriggerStyle style = _settings.Get<TriggerStyle>("triggerStyle", TriggerStyle.OneShortcut);
+        bool twoShortcuts = style == TriggerStyle.TwoShortcuts;
+        // "startHotkey" and "stopHotkey" are the keys AppCoordinator.AttachHotkeys rebinds from
+        // at the next launch.
+        var shortcutRows = new List<FrameworkElement>
+        {
+            BuildHotkeyRecorderRow(
+                twoShortcuts ? "Start dictation" : "Start & stop dictation",
+                twoShortcuts ? "Starts dictation." : "Press once to start dictating, again to stop.",
+                "startHotkey", _hotkeys.SetStartHotkey, _hotkeys.ClearStartHotkey),
+        };
+        // The stop slot only fires in two-shortcut mode, so its recorder is shown only then.
+        if (twoShortcuts)
+        {
+            shortcutRows.Add(BuildHotkeyRecorderRow(
+                "Stop dictation", "Stops dictation and transcribes what you said.",
+                "stopHotkey", _hotkeys.SetStopHotkey, _hotkeys.ClearStopHotkey));
+        }
+
+        return new FrameworkElement[]
+        {
+            BuildSection("Trigger", new[] { BuildTriggerStyleRow(style) }),
+            BuildSection("Shortcuts", shortcutRows),
+            BuildSection("Built in", new[]
+            {
+                BuildStaticRow("Cancel dictation", "Discards the dictation in progress.", BuildKeycapGroup(new[] { "Esc" })),
+                BuildStaticRow("Default shortcut", "Used for starting dictation until you record your own.",
+                    BuildKeycapGroup(_hotkeys.DefaultComboDisplay.Split('+', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))),
+            }),
+        };
+    }
+
     private FrameworkElement BuildTriggerStyleRow(TriggerStyle current)
     {
         // Any stored style other than OneShortcut displays as "Two shortcuts". Picking that label
