@@ -201,14 +201,22 @@ internal sealed class Dictation
     public readonly RecordingsStore Store;
     public readonly AppCoordinator Coordinator;
 
-    public Dictation()
+    /// <param name="modelFile">Contents of a Whisper model file to put in place first, so the
+    /// local engine finds one and downloads nothing.</param>
+    public Dictation(string? modelFile = null)
     {
         Mic = new FakeMic(Dir);
+        var modelPath = Path.Combine(Dir, "Models", "ggml-base.bin");
+        if (modelFile is not null)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(modelPath)!);
+            File.WriteAllText(modelPath, modelFile);
+        }
         var http = new HttpClient(Cloud);
         Settings = new JsonSettingsStore(Path.Combine(Dir, "settings.json"));
         Account = new AccountService(Credentials, http, Browser);
         Store = new RecordingsStore(Path.Combine(Dir, "Recordings"));
-        var local = new LocalTranscriptionEngine(new WhisperModelManager(Path.Combine(Dir, "Models", "ggml-base.bin")));
+        var local = new LocalTranscriptionEngine(new WhisperModelManager(modelPath));
         var router = new TranscriptionEngineRouter(new CloudTranscriptionEngine(http, Account), local, Settings);
         Coordinator = new AppCoordinator(Mic, Preparer, router, Output, Hotkeys, Settings, Account,
             new RefinementService(http), Store, new FakeForeground(), Notifications, Notifications);
