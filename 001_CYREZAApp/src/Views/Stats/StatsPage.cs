@@ -58,7 +58,10 @@ public sealed partial class StatsPage
         InitializeComponent();
         _coordinator = coordinator;
         CacheResources();
-        _coordinator.Store.Changed += (_, _) => _dispatcherQueue.TryEnqueue(Render);
+        EventHandler onStoreChanged = (_, _) => _dispatcherQueue.TryEnqueue(Render);
+        _coordinator.Store.Changed += onStoreChanged;
+        // The store outlives the window (the shell is rebuilt on every open).
+        window.Closed += (_, _) => _coordinator.Store.Changed -= onStoreChanged;
         // Day-based figures (ranges, streaks, the heatmap) follow the date: a window left open
         // overnight shows today's figures when it is brought back.
         window.Activated += (_, args) =>

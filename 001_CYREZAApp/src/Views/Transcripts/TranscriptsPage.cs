@@ -71,7 +71,15 @@ public sealed partial class TranscriptsPage
         ButtonPalette.ApplyToolbarPalette(ImportButton);
         // The store raises Changed from whichever thread changed it (the pipeline runs off the UI
         // thread at times), so the re-render is marshalled.
-        _coordinator.Store.Changed += (_, _) => _dispatcherQueue.TryEnqueue(Render);
+        EventHandler onStoreChanged = (_, _) => _dispatcherQueue.TryEnqueue(Render);
+        _coordinator.Store.Changed += onStoreChanged;
+        // The store outlives the window (the shell is rebuilt on every open), so a closed
+        // window's page stops listening and lets go of its player.
+        _window.Closed += (_, _) =>
+        {
+            _coordinator.Store.Changed -= onStoreChanged;
+            _player.Dispose();
+        };
         _player.MediaEnded += (_, _) => _dispatcherQueue.TryEnqueue(() =>
         {
             _playingId = null;
