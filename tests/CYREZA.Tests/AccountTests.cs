@@ -55,6 +55,13 @@ public class AccountTests
         Assert.True(d.Account.State.HasValidated);
         Assert.Equal(UserPlan.Pro, d.Account.CurrentPlan);
         Assert.Equal(UserPlan.Pro, UserProfile.FromCacheJson(d.Credentials.Profile)!.Plan);
+
+        // A cache that lost its id is no cached profile: the launch still refreshes from the server.
+        var damaged = new Dictation();
+        damaged.Credentials.Token = "token-1";
+        damaged.Credentials.Profile = """{ "email": "ada@example.com", "plan": "pro" }""";
+        await damaged.Account.ValidateOnLaunchAsync();
+        Assert.Equal("user-1", damaged.Account.CurrentProfile!.Id);
     }
 
     [Fact]

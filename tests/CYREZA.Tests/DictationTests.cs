@@ -2,6 +2,7 @@ using CYREZA.Core.App;
 using CYREZA.Core.Output;
 using CYREZA.Core.Recording;
 using CYREZA.Core.Settings;
+using CYREZA.Core.Transcription;
 
 namespace CYREZA.Tests;
 
@@ -154,6 +155,22 @@ public class DictationTests
         var rec = Assert.Single(d.Store.Recordings);
         Assert.Equal(RecordingStatusKind.Failed, rec.Status.Kind);
         Assert.Contains("whisper model", rec.Status.Error, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
+    public async Task A_model_download_that_fails_at_once_is_tried_again_on_the_next_call()
+    {
+        // A file stands where the model's folder should be made, so each download fails at once.
+        var blocker = Path.Combine(TestPaths.NewFolder(), "Models");
+        File.WriteAllText(blocker, "");
+        var models = new WhisperModelManager(Path.Combine(blocker, "ggml-base.bin"));
+        var changes = new List<ModelDownloadState>();
+        models.Changed += (_, _) => changes.Add(models.State);
+
+        await Assert.ThrowsAnyAsync<IOException>(() => models.EnsureReadyAsync());
+        await Assert.ThrowsAnyAsync<IOException>(() => models.EnsureReadyAsync());
+
+        Assert.Equal(new[] { ModelDownloadState.Downloading, ModelDownloadState.Failed, ModelDownloadState.Downloading, ModelDownloadState.Failed }, changes);
     }
 
     [Fact]

@@ -56,6 +56,15 @@ public class RecordingsStoreTests
         Assert.Equal(TimeSpan.FromSeconds(2.5), back.Duration);
         Assert.Equal("kept text", back.Status.Transcript);
         Assert.True(back.HasAudio);
+
+        // An index that can't be read loads as no history, and the next write keeps it aside.
+        var u3 = Path.Combine(_root, "u3");
+        Directory.CreateDirectory(u3);
+        File.WriteAllText(Path.Combine(u3, "index.json"), "[{ \"Id\": ");
+        reopened.SwitchUser("u3");
+        Assert.Empty(reopened.Recordings);
+        reopened.Ingest(TestPaths.WriteWav(TestPaths.NewFolder(), 1), RecordingSource.Recorded, null);
+        Assert.Equal("[{ \"Id\": ", File.ReadAllText(Path.Combine(u3, "index.json.unreadable")));
     }
 
     [Fact]

@@ -193,8 +193,7 @@ public sealed partial class AccountService : ObservableObject, IAuthTokenProvide
     private UserProfile? ReadCachedProfile()
     {
         var json = _credentials.GetCachedProfile();
-        // Returns null on a missing or malformed cache; a cache lacking "_id" would throw from
-        // Parse instead (KeyNotFoundException is not caught in FromCacheJson).
+        // Returns null on a missing or malformed cache, or one lacking "_id".
         return json is null ? null : UserProfile.FromCacheJson(json);
     }
 

@@ -199,14 +199,13 @@ public sealed class UserProfile
     {
         try
         {
-            // Only JsonException is caught; a cache with no "_id" throws KeyNotFoundException to
-            // the caller.
+            // A cache with no string "_id" reads as no cache, like malformed JSON.
             using var doc = JsonDocument.Parse(json);
             // Reuse the same parse path as the server response so cached rows
             // round-trip identically to live rows.
             return Parse(doc.RootElement);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
         {
             return null;
         }

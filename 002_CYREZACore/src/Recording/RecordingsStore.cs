@@ -174,7 +174,9 @@ public sealed class RecordingsStore
     {
         StoredRecording? recording = Find(id);
         if (recording is null || !recording.HasAudio) { return; }
-        TryDeleteFile(FilePath(recording));
+        // A file that can't be deleted now (e.g. locked) keeps its reference, so the next
+        // retention pass tries again instead of orphaning it.
+        if (!TryDeleteFile(FilePath(recording))) { return; }
         // Clearing FileName and FileSize is what makes HasAudio false, so the play button
         // disappears and TotalAudioBytes drops.
         recording.FileName = "";
@@ -233,7 +235,10 @@ public sealed class RecordingsStore
         // The whole list is rewritten on every change, so the cost of one mutation grows with
         // history size.
         string json = JsonSerializer.Serialize(_recordings, JsonOptions);
-        File.WriteAllText(Path.Combine(dir, "index.json"), json);
+        // Written beside the index and moved over it, so a crash mid-write never leaves a partial index.
+        string indexPath = Path.Combine(dir, "index.json");
+        File.WriteAllText(indexPath + ".tmp", json);
+        File.Move(indexPath + ".tmp", indexPath, overwrite: true);
         // Changed fires only after the index write succeeds; if the write throws, listeners are
         // not told.
         Changed?.Invoke(this, EventArgs.Empty);
@@ -267,6 +272,9 @@ public sealed class RecordingsStore
         }
         catch (JsonException)
         {
+            // The unreadable index is copied aside first, so the next Persist does not destroy the
+            // only copy of the history's metadata.
+            File.Copy(indexPath, indexPath + ".unreadable", overwrite: true);
             return new List<StoredRecording>();
         }
     }
@@ -291,12 +299,12 @@ public sealed class RecordingsStore
         return new string(userId.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
     }
 
-    private static void TryDeleteFile(string path)
+    private static bool TryDeleteFile(string path)
     {
-        // Only IOException is swallowed; other failures, such as access denied, still propagate to
-        // the caller.
-        try { if (File.Exists(path)) { File.Delete(path); } }
-        catch (IOException) { /* best effort */ }
+        // Only IOException is swallowed (and reported as false); other failures, such as access
+        // denied, still propagate to the caller.
+        try { if (File.Exists(path)) { File.Delete(path); } return true; }
+        catch (IOException) { return false; }
     }
 
     /// <summary>

@@ -69,6 +69,9 @@ public sealed class WhisperModelManager
 	{
 		SetState(ModelDownloadState.Downloading);
 		DownloadedBytes = 0;
+		// Yield first, so that a failure before any real pause still ends after EnsureReadyAsync has
+		// stored this task, and the finally below clears it.
+		await Task.Yield();
 
 		try
 		{
