@@ -53,8 +53,10 @@ public sealed class WasapiAudioCaptureService : IAudioCaptureService
         }
         catch (Exception ex)
         {
+            var rawPath = _rawPath;
             Cleanup();
-            // The partially written raw temp file is left behind on this path.
+            // The raw temp file is deleted once Cleanup has closed its writer, as Cancel does.
+            try { File.Delete(rawPath); } catch (IOException) { }
             throw new RecordingException("Audio engine failed to start: " + ex.Message, ex);
         }
 
