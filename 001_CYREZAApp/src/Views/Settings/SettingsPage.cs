@@ -134,9 +134,9 @@ public sealed partial class SettingsPage
 
     private void CacheResources()
     {
-        // Every brush and the font are read once from application resources and reused by all
-        // builders. Each key listed here has to exist there.
-        ResourceDictionary r = Microsoft.UI.Xaml.Application.Current.Resources;
+        // Every brush and the font are read once from application resources, for the theme the
+        // window forces, and reused by all builders. Each key listed here has to exist there.
+        var r = new ThemeResources(_window);
         _textPrimary = (Microsoft.UI.Xaml.Media.Brush)r["TextFillColorPrimaryBrush"];
         _textSecondary = (Microsoft.UI.Xaml.Media.Brush)r["TextFillColorSecondaryBrush"];
         _textTertiary = (Microsoft.UI.Xaml.Media.Brush)r["TextFillColorTertiaryBrush"];

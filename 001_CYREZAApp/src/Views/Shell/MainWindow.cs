@@ -98,9 +98,9 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void CacheFooterResources()
     {
-        var resources = Microsoft.UI.Xaml.Application.Current.Resources;
-        // Indexing throws if a key is absent from the app resources, so each key must be defined
-        // there.
+        // Read for the theme RootGrid forces, not the app's; indexing throws if a key is absent
+        // from the app resources, so each key must be defined there.
+        var resources = new ThemeResources(this);
         _textPrimary          = (Brush)resources["TextFillColorPrimaryBrush"];
         _textSecondary        = (Brush)resources["TextFillColorSecondaryBrush"];
         _lavender             = (Brush)resources["CYREZALavenderBrush"];

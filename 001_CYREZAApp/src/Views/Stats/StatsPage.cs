@@ -57,7 +57,7 @@ public sealed partial class StatsPage
     {
         InitializeComponent();
         _coordinator = coordinator;
-        CacheResources();
+        CacheResources(window);
         EventHandler onStoreChanged = (_, _) => _dispatcherQueue.TryEnqueue(Render);
         _coordinator.Store.Changed += onStoreChanged;
         // The store outlives the window (the shell is rebuilt on every open).
@@ -74,9 +74,9 @@ public sealed partial class StatsPage
         Render();
     }
 
-    private void CacheResources()
+    private void CacheResources(Window window)
     {
-        ResourceDictionary r = Application.Current.Resources;
+        var r = new ThemeResources(window);
         _textPrimary = (Brush)r["TextFillColorPrimaryBrush"];
         _textSecondary = (Brush)r["TextFillColorSecondaryBrush"];
         _textTertiary = (Brush)r["TextFillColorTertiaryBrush"];

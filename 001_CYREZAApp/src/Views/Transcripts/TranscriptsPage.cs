@@ -91,7 +91,7 @@ public sealed partial class TranscriptsPage
 
     private void CacheResources()
     {
-        ResourceDictionary r = Application.Current.Resources;
+        var r = new ThemeResources(_window);
         _textPrimary = (Brush)r["TextFillColorPrimaryBrush"];
         _textSecondary = (Brush)r["TextFillColorSecondaryBrush"];
         _textTertiary = (Brush)r["TextFillColorTertiaryBrush"];
