@@ -48,6 +48,8 @@ public partial class App : Application
     // First-launch / sign-in dialogs. Tracked so a state-change event
     // doesn't open a second one on top of the first.
     private SignInWindow? _signInWindow;
+    // A sign-in failure that came while no sign-in window was open, shown when one opens.
+    private string? _pendingSignInError;
     private UpgradeWindow? _upgradeWindow;
     private OnboardingWindow? _onboardingWindow;
 
@@ -302,10 +304,14 @@ public partial class App : Application
 
     private async Task ApplyTokenSafeAsync(string token)
     {
-        // The message reaches the sign-in window only when one is open. No exception leaves this
-        // method, so callers can fire and forget it.
-        try { await _account!.ApplyTokenAsync(token); }
-        catch (System.Exception ex) { _signInWindow?.ShowError(ex.Message); }
+        // The message reaches the sign-in window that is open, or else (a cold launch) the next one
+        // to open. No exception leaves this method, so callers can fire and forget it.
+        try { await _account!.ApplyTokenAsync(token); _pendingSignInError = null; }
+        catch (System.Exception ex)
+        {
+            if (_signInWindow is null) _pendingSignInError = ex.Message;
+            else _signInWindow.ShowError(ex.Message);
+        }
     }
 
     private void ShowOnboardingWindow()
@@ -346,6 +352,11 @@ public partial class App : Application
         {
             _signInWindow = new SignInWindow(_account!, DismissSignInWindow);
             _signInWindow.Closed += (_, _) => _signInWindow = null;
+        }
+        if (_pendingSignInError is not null)
+        {
+            _signInWindow.ShowError(_pendingSignInError);
+            _pendingSignInError = null;
         }
         _signInWindow.Activate();
     }

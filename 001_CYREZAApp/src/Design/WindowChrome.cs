@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Microsoft.UI;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Xaml;
@@ -52,4 +53,14 @@ public static class WindowChrome
         // Base Mica backdrop, shared by every CYREZA window.
         window.SystemBackdrop = new MicaBackdrop { Kind = MicaKind.Base };
     }
+
+    /// <summary>
+    /// The display scale of the window's monitor (1.0 at 96 DPI, 1.5 at 144), known from the
+    /// window's creation on, where XamlRoot.RasterizationScale is not until its content loads.
+    /// </summary>
+    public static double DisplayScale(this Window window) =>
+        GetDpiForWindow(WinRT.Interop.WindowNative.GetWindowHandle(window)) / 96.0;
+
+    [DllImport("user32.dll")]
+    private static extern uint GetDpiForWindow(nint hwnd);
 }

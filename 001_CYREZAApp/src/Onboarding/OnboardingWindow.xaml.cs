@@ -121,7 +121,7 @@ public sealed partial class OnboardingWindow : Window
         // Marshalled to the UI thread because the handler rebuilds XAML elements. Changes arriving
         // on other steps are ignored, and Render picks up the current state when the step is
         // shown.
-        _models.Changed += (_, _) =>
+        EventHandler onModelsChanged = (_, _) =>
             DispatcherQueue.TryEnqueue(() =>
             {
                 if (_coordinator.Current == OnboardingCoordinator.Step.OfflineModel)
@@ -129,6 +129,7 @@ public sealed partial class OnboardingWindow : Window
                     RenderOfflineModelStep();
                 }
             });
+        _models.Changed += onModelsChanged;
         _tryItTimer.Tick += (_, _) => RenderTryItTimer();
         // The services are passed in and outlive this window. Detaching here stops their change
         // events from rendering into a closed window.
@@ -136,6 +137,7 @@ public sealed partial class OnboardingWindow : Window
         {
             _account.PropertyChanged -= OnAccountPropertyChanged;
             _appCoordinator.PropertyChanged -= OnAppCoordinatorPropertyChanged;
+            _models.Changed -= onModelsChanged;
             _tryItTimer.Stop();
         };
 
@@ -177,9 +179,9 @@ public sealed partial class OnboardingWindow : Window
     {
         // AppWindow.Resize() takes physical pixels, so the device-independent size is
         // scaled by the current rasterization scale first.
-        var scale = Content?.XamlRoot?.RasterizationScale ?? 1.0;
+        var scale = Content?.XamlRoot?.RasterizationScale ?? this.DisplayScale();
         // Example: 1080 × 780 at 150 % scale becomes 1620 × 1170 physical pixels. When the content
-        // has no XamlRoot yet, the scale falls back to 1.0.
+        // has no XamlRoot yet, the scale comes from the window's DPI.
         var physWidth = (int)Math.Round(width * scale);
         var physHeight = (int)Math.Round(height * scale);
 

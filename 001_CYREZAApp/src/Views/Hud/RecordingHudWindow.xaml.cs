@@ -6,6 +6,7 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
+using CYREZA.App.Design;
 using CYREZA.Core.App;
 using WinUIEx;
 
@@ -119,10 +120,10 @@ public sealed partial class RecordingHudWindow : Window
 
     private void ResizeAndReposition(int width)
     {
-        // XamlRoot can be null before the content has loaded, which is why a scale of 1.0 is
-        // assumed then. At a scale of 1.5, a width of 320 becomes 480 physical pixels and the
+        // XamlRoot can be null before the content has loaded, which is why the window's DPI gives
+        // the scale then. At a scale of 1.5, a width of 320 becomes 480 physical pixels and the
         // height of 64 becomes 96.
-        var scale = (double)(Content?.XamlRoot?.RasterizationScale ?? 1.0);
+        var scale = (double)(Content?.XamlRoot?.RasterizationScale ?? this.DisplayScale());
         var rawWidth = (int)Math.Round(width * scale);
         var rawHeight = (int)Math.Round(HudHeight * scale);
 

@@ -355,13 +355,13 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// Sizes are logical units scaled to physical pixels for AppWindow. Before the window has a
-    /// XamlRoot the scale falls back to 1.0, so 1280x800 stays 1280x800; at scale 1.5 it becomes
-    /// 1920x1200.
+    /// XamlRoot the scale comes from the window's DPI; at 100 % 1280x800 stays 1280x800, at scale
+    /// 1.5 it becomes 1920x1200.
     /// </summary>
     private void ResizeAndCenter(int width, int height)
     {
         var m = WinUIEx.WindowExtensions.GetAppWindow(this);
-        var scale = Content?.XamlRoot?.RasterizationScale ?? 1.0;
+        var scale = Content?.XamlRoot?.RasterizationScale ?? this.DisplayScale();
         var scaledW = (int)Math.Round(width * scale);
         var scaledH = (int)Math.Round(height * scale);
 

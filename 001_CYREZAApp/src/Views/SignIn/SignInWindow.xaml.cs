@@ -30,6 +30,8 @@ public sealed partial class SignInWindow : Window
         _onDone = onDone;
         WindowChrome.ApplyStandardChrome(this, TitleBarHost);
         _account.PropertyChanged += OnAccountPropertyChanged;
+        // The account service outlives this window; a closed window stops listening to it.
+        Closed += (_, _) => _account.PropertyChanged -= OnAccountPropertyChanged;
         // Render runs after subscribing, so a state change just after construction re-renders too.
         Render();
     }
