@@ -53,10 +53,9 @@ public sealed class WasapiAudioCaptureService : IAudioCaptureService
         }
         catch (Exception ex)
         {
-            var rawPath = _rawPath;
             Cleanup();
             // The raw temp file is deleted once Cleanup has closed its writer, as Cancel does.
-            try { File.Delete(rawPath); } catch (IOException) { }
+            try { File.Delete(_rawPath); } catch (IOException) { }
             throw new RecordingException("Audio engine failed to start: " + ex.Message, ex);
         }
 
