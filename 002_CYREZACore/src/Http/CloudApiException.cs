@@ -2,7 +2,7 @@ using System;
 
 namespace CYREZA.Core.Http
 {
-    // Phase H. Thrown by the cloud HTTP clients for non-2xx responses and undeserialisable bodies.
+    // Thrown by the cloud HTTP clients for non-2xx responses and undeserialisable bodies.
     public sealed class CloudApiException : Exception
     {
         /// <summary>

@@ -1,6 +1,6 @@
 namespace CYREZA.Core.Http
 {
-    // Phase H. The cloud API root that the HTTP clients append their "v2/..." paths to; the same
+    // The cloud API root that the HTTP clients append their "v2/..." paths to; the same
     // host as CloudApiEndpoints.V1Base and V2Base.
     public static class CloudHttpClientFactory
     {

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace CYREZA.Core.Http
 {
-    // Phase H. Shared deserialize + error-mapping helpers for the cloud HTTP clients.
+    // Shared deserialize + error-mapping helpers for the cloud HTTP clients.
     public static class CloudHttpHelpers
     {
         public static readonly JsonSerializerOptions JsonOptions = new()
