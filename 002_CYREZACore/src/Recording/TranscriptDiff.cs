@@ -25,35 +25,35 @@ public static class TranscriptDiff
     {
         var a = Tokenize(original);
         var b = Tokenize(refined);
-        int length = a.Length, addedLength = b.Length;
+        int originalCount = a.Length, refinedCount = b.Length;
 
         // Cell [i, j] holds the common-subsequence length of a from i and b from j; the extra row
         // and column stay zero as the empty-suffix base.
-        var lengths = new int[length + 1, addedLength + 1];
+        var lengths = new int[originalCount + 1, refinedCount + 1];
 
-        for (int i = length - 1; i >= 0; i--)
+        for (int i = originalCount - 1; i >= 0; i--)
         {
-            for (int j = addedLength - 1; j >= 0; j--)
+            for (int j = refinedCount - 1; j >= 0; j--)
                 lengths[i, j] = a[i] == b[j] ? lengths[i + 1, j + 1] + 1 : Math.Max(lengths[i + 1, j], lengths[i, j + 1]);
         }
 
         var segments = new List<DiffSegment>();
-        int indexC = 0, indexA = 0;
-        while (indexC < length && indexA < addedLength)
+        int originalIndex = 0, refinedIndex = 0;
+        while (originalIndex < originalCount && refinedIndex < refinedCount)
         {
-            if (a[indexC] == b[indexA])
+            if (a[originalIndex] == b[refinedIndex])
             {
-                Append(segments, DiffKind.Common, a[indexC++]);
-                indexA++;
+                Append(segments, DiffKind.Common, a[originalIndex++]);
+                refinedIndex++;
             }
-            else if (lengths[indexC + 1, indexA] >= lengths[indexC, indexA + 1])
-                Append(segments, DiffKind.Removed, a[indexC++]);
+            else if (lengths[originalIndex + 1, refinedIndex] >= lengths[originalIndex, refinedIndex + 1])
+                Append(segments, DiffKind.Removed, a[originalIndex++]);
             else
-                Append(segments, DiffKind.Added, b[indexA++]);
+                Append(segments, DiffKind.Added, b[refinedIndex++]);
         }
 
-        while (indexC < length) Append(segments, DiffKind.Removed, a[indexC++]);
-        while (indexA < addedLength) Append(segments, DiffKind.Added, b[indexA++]);
+        while (originalIndex < originalCount) Append(segments, DiffKind.Removed, a[originalIndex++]);
+        while (refinedIndex < refinedCount) Append(segments, DiffKind.Added, b[refinedIndex++]);
 
         return segments;
     }
