@@ -637,7 +637,7 @@ public sealed class RecordingsStore
         foreach (StoredRecording recording in SucceededInRange(start, end))
         {
             // Tags are upper-cased, so "en" and "EN" fall into one bucket.
-            string tag = string.IsNullOrEmpty(recording.Language) ? "??" : recording.Language!.ToUpperInvariant();
+            string tag = string.IsNullOrEmpty(recording.Language) ? "??" : recording.Language.ToUpperInvariant();
             byLanguage[tag] = byLanguage.GetValueOrDefault(tag) + WordCount(recording.Status.Transcript);
         }
         return byLanguage.Select(kv => new LanguageUsage(kv.Key, kv.Value))
@@ -651,27 +651,27 @@ public sealed class RecordingsStore
     /// </summary>
     public EngineSplit EngineSplitInRange(DateOnly start, DateOnly end)
     {
-        int onlineWords = 0, offlineWords = 0, localWords = 0;
-        int onlineCount = 0, offlineCount = 0, localCount = 0;
+        int onlineWords = 0, offlineWords = 0, unknownWords = 0;
+        int onlineCount = 0, offlineCount = 0, unknownCount = 0;
         foreach (StoredRecording recording in SucceededInRange(start, end))
         {
             int words = WordCount(recording.Status.Transcript);
             if (recording.WasOnline == true) { onlineWords += words; onlineCount++; }
             else if (recording.WasOnline == false) { offlineWords += words; offlineCount++; }
-            else { localWords += words; localCount++; }   // null = tier not recorded
+            else { unknownWords += words; unknownCount++; }   // null = tier not recorded
         }
-        return new EngineSplit(onlineWords, offlineWords, localWords, onlineCount, offlineCount, localCount);
+        return new EngineSplit(onlineWords, offlineWords, unknownWords, onlineCount, offlineCount, unknownCount);
     }
 
     /// <summary>
-    /// The Insights page's "best day" card: the local-calendar day with the most
+    /// The Stats page's "best day" card: the local-calendar day with the most
     /// words transcribed in [start, end], the app text was delivered into most
     /// that day, and the start hour of that day's busiest 2-hour window.
     /// Null when there's no data.
     /// </summary>
     public BestDayInsight? BestDayInRange(DateOnly start, DateOnly end)
     {
-        var dayGroups = SucceededInRange(start, end)
+        var bestDay = SucceededInRange(start, end)
             .GroupBy(r => DateOnly.FromDateTime(r.CreatedAt.LocalDateTime))
             .Select(g => new
             {
@@ -683,11 +683,11 @@ public sealed class RecordingsStore
             .OrderByDescending(g => g.Words)
             .FirstOrDefault();
 
-        if (dayGroups is null) { return null; }
+        if (bestDay is null) { return null; }
 
         DeliveryDestination? topApp = null;
         int topAppWords = 0;
-        foreach (var group in dayGroups.Recordings.Where(r => r.DeliveredTo is not null).GroupBy(r => r.DeliveredTo!.ProcessName))
+        foreach (var group in bestDay.Recordings.Where(r => r.DeliveredTo is not null).GroupBy(r => r.DeliveredTo!.ProcessName))
         {
             int words = group.Sum(r => WordCount(r.Status.Transcript));
             // Strictly greater means the first app to reach the top word count is kept on a tie.
@@ -699,7 +699,7 @@ public sealed class RecordingsStore
         }
 
         var hourly = new int[24];
-        foreach (StoredRecording recording in dayGroups.Recordings)
+        foreach (StoredRecording recording in bestDay.Recordings)
         {
             hourly[recording.CreatedAt.LocalDateTime.Hour] += WordCount(recording.Status.Transcript);
         }
@@ -717,6 +717,6 @@ public sealed class RecordingsStore
             }
         }
 
-        return new BestDayInsight(dayGroups.Day, dayGroups.Words, topApp, busiestTwoHourWindowStart);
+        return new BestDayInsight(bestDay.Day, bestDay.Words, topApp, busiestTwoHourWindowStart);
     }
 }

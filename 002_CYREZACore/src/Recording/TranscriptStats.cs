@@ -4,7 +4,7 @@ namespace CYREZA.Core.Recording
 {
     // Pure derived values for the merged dashboard/home hero stats. No I/O — totals,
     // time-recorded and hoursSaved are all computed at render-time by callers from the
-    // RecordingsStore / HistoryInsights snapshot, then handed in here.
+    // RecordingsStore snapshot, then handed in here.
     //
     // AssumedTypingWpm defaults to 40 WPM. Change the default here if the assumption
     // ever needs to shift.
