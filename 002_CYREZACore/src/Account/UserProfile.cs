@@ -84,7 +84,7 @@ public sealed class UserProfile
         {
             var identifier = GetString(planEl, "identifier") ?? "";
             var displayName = GetString(planEl, "name") ?? "";
-            var lifetime = planEl.TryGetProperty("isLifetime", out var lifetimeEl)
+            planIsLifetime = planEl.TryGetProperty("isLifetime", out var lifetimeEl)
                 && (lifetimeEl.ValueKind == JsonValueKind.True || lifetimeEl.ValueKind == JsonValueKind.False)
                 && lifetimeEl.GetBoolean();
 
@@ -102,7 +102,6 @@ public sealed class UserProfile
             }
             // With no isPaid from the server, paid status follows the parsed plan.
             isPaid = isPaidFromServer ?? plan != UserPlan.Free;
-            planIsLifetime = lifetime;
         }
         else
         {
@@ -110,10 +109,9 @@ public sealed class UserProfile
             // becomes Free.
             plan = UserPlanExtensions.FromRaw(GetString(root, "plan"));
             planDisplayName = GetString(root, "planDisplayName");
-            var lifetime = root.TryGetProperty("planIsLifetime", out var lifetimeEl)
+            planIsLifetime = root.TryGetProperty("planIsLifetime", out var lifetimeEl)
                 && (lifetimeEl.ValueKind == JsonValueKind.True || lifetimeEl.ValueKind == JsonValueKind.False)
                 && lifetimeEl.GetBoolean();
-            planIsLifetime = lifetime;
             isPaid = isPaidFromServer ?? plan != UserPlan.Free;
         }
 

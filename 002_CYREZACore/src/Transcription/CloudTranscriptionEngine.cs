@@ -78,7 +78,7 @@ public sealed class CloudTranscriptionEngine : ITranscriptionEngine
 		CloudHttpHelpers.ThrowIfUnsuccessful(response, json);
 
 		// A body that parses but has no "d" is reported with a preview of the raw JSON.
-		var payload = (CloudHttpHelpers.Deserialize<ProcessNoteEnvelope>(json) is { } ok ? ok.D : null)
+		var payload = CloudHttpHelpers.Deserialize<ProcessNoteEnvelope>(json).D
 			?? throw new CloudApiException($"Malformed process-note response: {CloudHttpHelpers.Preview(json)}");
 		return (payload.NoteId, payload.ProcessInBackground);
 	}
@@ -122,7 +122,7 @@ public sealed class CloudTranscriptionEngine : ITranscriptionEngine
 		using var response = await _http.SendAsync(request, ct);
 		var json = await response.Content.ReadAsStringAsync(ct);
 		CloudHttpHelpers.ThrowIfUnsuccessful(response, json);
-		return (CloudHttpHelpers.Deserialize<NoteDetailEnvelope>(json) is { } ok ? ok.D : null)
+		return CloudHttpHelpers.Deserialize<NoteDetailEnvelope>(json).D
 			?? throw new CloudApiException($"Malformed note-detail response: {CloudHttpHelpers.Preview(json)}");
 	}
 

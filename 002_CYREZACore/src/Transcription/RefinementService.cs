@@ -46,7 +46,7 @@ public sealed class RefinementService
 
 		// Whitespace-only output counts as empty and falls back to the original draft.
 		var refined = CloudHttpHelpers.Deserialize<RefineEnvelope>(json)?.D?.Transcript.Trim();
-		return string.IsNullOrEmpty(refined) ? transcript : refined!;
+		return string.IsNullOrEmpty(refined) ? transcript : refined;
 	}
 
 	private sealed class RefineEnvelope	{
