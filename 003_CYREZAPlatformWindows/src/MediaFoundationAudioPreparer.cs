@@ -3,8 +3,8 @@ using CYREZA.Core.Recording;
 
 namespace CYREZA.Platform.Windows;
 
-/// <summary>Windows upload-audio preparation. AAC for the blocking voicenote path,
-/// WAV for streaming dictation. Offloaded to a worker thread -- audio conversion is
+/// <summary>Windows upload-audio preparation. AAC for online (cloud) transcription,
+/// WAV for offline (Whisper) transcription. Offloaded to a worker thread -- audio conversion is
 /// CPU-bound and must not run on the UI thread.</summary>
 public sealed class MediaFoundationAudioPreparer : IAudioPreparer
 {
