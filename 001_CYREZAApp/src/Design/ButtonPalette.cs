@@ -91,7 +91,7 @@ public static class ButtonPalette
         var red = (Brush)res["CYREZARedBrush"];
         // This brush is only passed as the resting border, and SetPalette copies it to hover and
         // pressed borders, so the border never changes on interaction.
-        var borderHover = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0xF4, 0xC9, 0xC9));
+        var border = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0xF4, 0xC9, 0xC9));
 
         // Hover and pressed share paleHover, so pressing gives no extra visual step beyond hover.
         button.SetPalette(
@@ -100,7 +100,7 @@ public static class ButtonPalette
             backgroundPressed:paleHover,
             foreground:       red,
             foregroundHover:  red,
-            border:           borderHover);
+            border:           border);
     }
 
     /// <summary>
@@ -132,8 +132,7 @@ public static class ButtonPalette
     {
         var res = Application.Current.Resources;
         var ink = (Brush)res["CYREZAInkBrush"];
-        // Despite the name this is plain white, not a cream resource.
-        var cream = new SolidColorBrush(Colors.White);
+        var white = new SolidColorBrush(Colors.White);
         var transparent = new SolidColorBrush(Colors.Transparent);
         // With no inactiveBorder the inactive border is transparent rather than inheriting the
         // theme border.
@@ -147,8 +146,8 @@ public static class ButtonPalette
                 background:       ink,
                 backgroundHover:  ink,
                 backgroundPressed:ink,
-                foreground:       cream,
-                foregroundHover:  cream,
+                foreground:       white,
+                foregroundHover:  white,
                 border:           transparent);
         }
         else

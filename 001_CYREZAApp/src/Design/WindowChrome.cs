@@ -32,7 +32,7 @@ public static class WindowChrome
         // The hard casts require these resources to be SolidColorBrush; any other brush type
         // throws InvalidCastException.
         var ink     = ((SolidColorBrush)res["CYREZAInkBrush"]).Color;
-        var cream   = ((SolidColorBrush)res["CYREZACream2Brush"]).Color;
+        var cream2  = ((SolidColorBrush)res["CYREZACream2Brush"]).Color;
         var cream3  = ((SolidColorBrush)res["CYREZACream3Brush"]).Color;
 
         // Caption buttons are drawn by the system, so they take Color values rather than brushes
@@ -45,7 +45,7 @@ public static class WindowChrome
         titleBar.ButtonForegroundColor            = ink;
         // Inactive windows dim their caption glyphs to cream-3 instead of ink.
         titleBar.ButtonInactiveForegroundColor    = cream3;
-        titleBar.ButtonHoverBackgroundColor       = cream;
+        titleBar.ButtonHoverBackgroundColor       = cream2;
         titleBar.ButtonHoverForegroundColor       = ink;
         titleBar.ButtonPressedBackgroundColor     = cream3;
         titleBar.ButtonPressedForegroundColor     = ink;
