@@ -123,7 +123,7 @@ public sealed partial class RecordingHudWindow : Window
         // XamlRoot can be null before the content has loaded, which is why the window's DPI gives
         // the scale then. At a scale of 1.5, a width of 320 becomes 480 physical pixels and the
         // height of 64 becomes 96.
-        var scale = (double)(Content?.XamlRoot?.RasterizationScale ?? this.DisplayScale());
+        var scale = Content?.XamlRoot?.RasterizationScale ?? this.DisplayScale();
         var rawWidth = (int)Math.Round(width * scale);
         var rawHeight = (int)Math.Round(HudHeight * scale);
 

@@ -274,7 +274,7 @@ public sealed partial class SettingsPage
 
     private FrameworkElement BuildCheckForUpdatesNowRow()
     {
-        var authorButton = new Button
+        var checkNowButton = new Button
         {
             Content = "Check Now",
             Height = 32,
@@ -285,7 +285,7 @@ public sealed partial class SettingsPage
             FontSize = 12,
         };
         ButtonPalette.SetPalette(
-            authorButton,
+            checkNowButton,
             _controlFillDefault,
             _controlFillSecondary,
             _controlFillSecondary,
@@ -294,7 +294,7 @@ public sealed partial class SettingsPage
             _cardStroke);
         // Only UpToDate and Failed produce a dialog. Any other resulting state shows nothing from
         // this handler.
-        authorButton.Click += async (_, _) =>
+        checkNowButton.Click += async (_, _) =>
         {
             await _updates.CheckForUpdatesAsync(true);
             if (_updates.State == UpdateState.UpToDate)
@@ -322,7 +322,7 @@ public sealed partial class SettingsPage
                 await failed.ShowAsync();
             }
         };
-        return BuildStaticRow("Check for updates now", "Manually check for a newer version right away.", authorButton);
+        return BuildStaticRow("Check for updates now", "Manually check for a newer version right away.", checkNowButton);
     }
 
     /// <summary>
@@ -680,7 +680,7 @@ public sealed partial class SettingsPage
             BuildSelectRow(
                 "You dictate in",
                 "Windows dictates in one language at a time today (the Mac app supports several at once).",
-                Languages.Select(l => (l.Code, l.Name)).ToArray(),
+                Languages,
                 preferred, enabled: true,
                 onChanged: value => _settings.Set("preferredLanguage", value)),
         });
@@ -1186,13 +1186,12 @@ public sealed partial class SettingsPage
 
     private FrameworkElement WrapRowWithDivider(FrameworkElement row, bool isLast)
     {
-        var wrapper = new Microsoft.UI.Xaml.Controls.Border
+        return new Microsoft.UI.Xaml.Controls.Border
         {
             BorderBrush = _cardStroke,
             BorderThickness = new Thickness(0, 0, 0, isLast ? 0 : 1),
             Child = row,
         };
-        return wrapper;
     }
 
     private FrameworkElement BuildRowShell(string label, string desc, FrameworkElement control)

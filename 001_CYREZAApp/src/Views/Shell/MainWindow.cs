@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Window
         return border;
     }
 
-    private FrameworkElement? BuildProfileExpandedMeta(UserProfile profile)
+    private FrameworkElement BuildProfileExpandedMeta(UserProfile profile)
     {
         var stack = new StackPanel { Spacing = 0, VerticalAlignment = VerticalAlignment.Center };
         // An empty name shows the email here, so the email appears on both lines.
@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window
         return stack;
     }
 
-    private FrameworkElement? BuildAboutExpandedMeta()
+    private FrameworkElement BuildAboutExpandedMeta()
     {
         var stack = new StackPanel { Spacing = 0, VerticalAlignment = VerticalAlignment.Center };
         stack.Children.Add(new TextBlock { Text = "About", FontSize = 12, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
@@ -276,7 +276,7 @@ public sealed partial class MainWindow : Window
         // A UI element can have only one parent, so the card builds its own avatar rather than
         // reusing the footer icon.
         stack.Children.Add(BuildAvatarCircle(profile));
-        stack.Children.Add(BuildProfileExpandedMeta(profile)!);
+        stack.Children.Add(BuildProfileExpandedMeta(profile));
 
         // Free plans get no pill. A missing display name shows as "PRO", and text is upper-cased,
         // e.g. "Team" becomes "TEAM".
@@ -313,7 +313,7 @@ public sealed partial class MainWindow : Window
         // Built fresh for the same reason as the profile card's avatar: the footer already parents
         // its own info circle.
         stack.Children.Add(BuildInfoCircle());
-        stack.Children.Add(BuildAboutExpandedMeta()!);
+        stack.Children.Add(BuildAboutExpandedMeta());
         return stack;
     }
 
@@ -360,22 +360,22 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void ResizeAndCenter(int width, int height)
     {
-        var m = WinUIEx.WindowExtensions.GetAppWindow(this);
+        var appWindow = WinUIEx.WindowExtensions.GetAppWindow(this);
         var scale = Content?.XamlRoot?.RasterizationScale ?? this.DisplayScale();
         var scaledW = (int)Math.Round(width * scale);
         var scaledH = (int)Math.Round(height * scale);
 
-        m.Resize(new Windows.Graphics.SizeInt32(scaledW, scaledH));
+        appWindow.Resize(new Windows.Graphics.SizeInt32(scaledW, scaledH));
 
         // WorkArea leaves out the taskbar. A window that is on no display is placed against the
         // primary one.
-        var area = DisplayArea.GetFromWindowId(m.Id, DisplayAreaFallback.Primary).WorkArea;
+        var area = DisplayArea.GetFromWindowId(appWindow.Id, DisplayAreaFallback.Primary).WorkArea;
         // Centres within the work area, e.g. a 1920x1080 area at origin with a 1280x800 window
         // gives x=320, y=140. A window larger than the area gets a negative offset and spills
         // equally past both edges.
         var x = area.X + (area.Width - scaledW) / 2;
         var y = area.Y + (area.Height - scaledH) / 2;
-        m.Move(new Windows.Graphics.PointInt32(x, y));
+        appWindow.Move(new Windows.Graphics.PointInt32(x, y));
     }
 
 }
