@@ -261,7 +261,7 @@ public partial class App : Application
 
     /// <summary>
     /// Shows the surface that matches the current account state and plan:
-    /// transcripts for a usable account, the upgrade window for a spectator,
+    /// transcripts for a usable account, the upgrade window for a free plan,
     /// and the sign-in window when signed out.
     /// </summary>
     private void HandleAuthStateChanged()
@@ -278,7 +278,7 @@ public partial class App : Application
             case AuthStateKind.SignedIn:
             case AuthStateKind.Offline:
                 DismissSignInWindow();
-                // Spectators never reach transcript mode or hotkeys.
+                // A free plan never reaches transcript mode or hotkeys.
                 if (_account.CurrentPlan == UserPlan.Free)
                 {
                     _coordinator!.DetachHotkeys();

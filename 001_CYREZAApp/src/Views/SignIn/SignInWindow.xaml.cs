@@ -49,7 +49,7 @@ public sealed partial class SignInWindow : Window
         ErrorText.Visibility = Visibility.Visible;
     }
 
-    // Reflect the current account state: opening → in progress (button
+    // Reflect the current account state: signing in → in progress (button
     // disabled), signed in → continue, anything else → sign in.
     private void Render()
     {
