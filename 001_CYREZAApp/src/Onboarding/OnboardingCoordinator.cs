@@ -1,9 +1,3 @@
-using Microsoft.UI;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using WinUIEx;
-
 namespace CYREZA.App.Onboarding;
 
 /// <summary>
