@@ -18,7 +18,7 @@ namespace CYREZA.App;
 /// First launch:
 ///   Main() → claim key → Application.Start() → new App()
 ///
-/// Deep click (app already running):
+/// Deep link (app already running):
 ///   Main() → find existing instance → stash URI → redirect activation → exit
 ///   Primary: Activated event → consume stashed URI, or OnReactivated()
 ///
